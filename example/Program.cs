@@ -13,7 +13,7 @@ using Shared.Client.Stubs;
 var tokens = new InMemoryTokenProvider();
 var certificates = new CertificateProviderStub();
 var storage = new InMemorySecureStorage();
-var controller = new ControllerApiStub(tokens, certificates, licences: 10) { KeepMeSignedIn = true };
+var controller = new ControllerApiStub(tokens, certificates) { Licences = 10, KeepMeSignedIn = true };
 controller.Providers.Add(new ProviderNameObject { Name = "local", Type = "local" });
 controller.Providers.Add(new ProviderNameObject { Name = "sso", Type = ProviderNameObject.SamlType });
 controller.Accounts.Add(new ControllerAccount

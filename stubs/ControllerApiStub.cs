@@ -40,7 +40,7 @@ public class ControllerAccount
 
 public record OtpSeed(string Secret) : IOtpSeed;
 
-public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProviderStub certificateProvider, int licences) : IControllerApi
+public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProviderStub certificateProvider) : IControllerApi
 {
     private const string Base32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
     private readonly HashSet<string> _seats = new();
@@ -58,6 +58,11 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
 
     public List<ProviderNameObject> Providers { get; } = new();
     public List<ControllerAccount> Accounts { get; } = new();
+
+    /// <summary>
+    /// How many users may hold a licence seat.
+    /// </summary>
+    public int Licences { get; set; }
 
     /// <summary>
     /// The keep-me-signed-in setting sent to clients; null sends no client settings.
@@ -131,7 +136,7 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
         }
         if (!_seats.Contains(_user.Username))
         {
-            if (_seats.Count >= licences)
+            if (_seats.Count >= Licences)
             {
                 throw new HttpLicenseException("All user licences are in use.");
             }
