@@ -54,7 +54,8 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
     /// True once the controller has rotated to its next CA.
     /// </summary>
     public bool PresentsNextCa { get; set; }
-    public string PresentedCaCertificate => (PresentsNextCa ? NextCa : Ca).ExportCertificatePem();
+    private X509Certificate2 PresentedCa => PresentsNextCa ? NextCa : Ca;
+    public string PresentedCaCertificate => PresentedCa.ExportCertificatePem();
 
     public List<ProviderNameObject> Providers { get; } = new();
     public List<ControllerAccount> Accounts { get; } = new();
@@ -160,7 +161,7 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
         }
         DateTimeOffset now = DateTimeOffset.UtcNow;
         var request = new CertificateRequest($"CN={_user.Username}", ECDsa.Create(), HashAlgorithmName.SHA256);
-        using X509Certificate2 certificate = request.Create(PresentsNextCa ? NextCa : Ca, now, now.AddDays(1), RandomNumberGenerator.GetBytes(8));
+        using X509Certificate2 certificate = request.Create(PresentedCa, now, now.AddDays(1), RandomNumberGenerator.GetBytes(8));
         certificateProvider.VpnCertificate = certificate.ExportCertificatePem();
         return true;
     }
