@@ -70,6 +70,11 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
     /// </summary>
     public bool? KeepMeSignedIn { get; set; }
 
+    /// <summary>
+    /// True makes claims-token requests end with no response.
+    /// </summary>
+    public bool SendsNoClaimsResponse { get; set; }
+
     public bool IsInitialized => _trustedCa != null;
 
     public void Initialize(ControllerUrl controllerUrl, string caCertificate)
@@ -104,7 +109,7 @@ public class ControllerApiStub(ITokenProvider tokenProvider, CertificateProvider
             };
             throw new HttpPreconditionFailedException("Precondition Failed", JsonSerializer.Serialize(error));
         }
-        return Task.FromResult(IssueClaimsToken(account));
+        return Task.FromResult(SendsNoClaimsResponse ? null : IssueClaimsToken(account));
     }
 
     public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider identityProvider)

@@ -167,6 +167,22 @@ public class ControllerLoginApiTests
         Assert.Equal(token == "wrong-token", loginData.IdentityProvider.Token == null);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task NoClaimsResponseShowsContactAdministratorAndClearsTokens(bool caRotatedAfterSetup)
+    {
+        LoginData loginData = Initialize("alice-token");
+        _controller.PresentsNextCa = caRotatedAfterSetup;
+        _controller.SendsNoClaimsResponse = true;
+        _tokens.ClaimsToken = "earlier";
+
+        var e = await Assert.ThrowsAsync<ErrorMessageException>(() => Login(loginData));
+
+        Assert.StartsWith(DisplayMessages.PleaseContactYourAdministrator, e.Message);
+        Assert.Null(_tokens.ClaimsToken);
+    }
+
     [Fact]
     public async Task PendingOnBoardingAsksForOtp()
     {

@@ -465,8 +465,11 @@ namespace Shared.Client.Logic.Components.Controller
                 }
 
                 // Exceptions from this single retry are not handled by the sibling catch clauses
-                // below. They reach LoginAsync unchanged.
+                // below. They reach LoginAsync unchanged. An empty response shows the
+                // contact-administrator message, without failover.
                 var nextCaResponse = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false);
+                if (nextCaResponse == null)
+                    throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator);
                 AddPasswordWarningUserActionIfNeeded(loginData, nextCaResponse.PasswordWarning);
             }
             catch (HttpSeeOtherException)
